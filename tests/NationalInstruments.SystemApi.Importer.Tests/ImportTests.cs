@@ -106,10 +106,11 @@ namespace NationalInstruments.SystemApi.Importer.Tests
         public async Task DriverRuntimeNewerThanTheInstalledPackage_IsListedAsMissing()
         {
             var host = new TestHost(
-                new[] { Runtime("ni-dcpower", "23.5.0"), Runtime("ni-scope", "22.0"), Runtime("ni-dmm", "21.0") },
+                new[] { Runtime("ni-dcpower", "23.5.0"), Runtime("ni-scope", "22.0"), Runtime("ni-dmm", "21.0"), Runtime("ni-visa", "21.0") },
                 null,
                 Package("ni-dcpower", "23.0.0"),
-                Package("ni-dmm", "21.3"));
+                Package("ni-dmm", "21.3"),
+                Package("ni-visa", "21.0"));
             host.Options.InteractionBehavior = ConflictResolutionInteractionMode.Force;
             var controller = host.CreateController();
             var viewModel = new ImportDialogViewModel(controller, host.Options, host.Logger, host.Host, false);
