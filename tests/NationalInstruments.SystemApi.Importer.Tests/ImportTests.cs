@@ -77,6 +77,31 @@ namespace NationalInstruments.SystemApi.Importer.Tests
             Assert.Equal("DAQ1", (string)ItemWithUri(host.HardwareManager, "ni://localhost/nidaqmx/7")[AttributeTag.DriverUserAlias0]);
         }
 
+        [Fact]
+        public async Task EmbeddedContent_IsImportedAfterTheHardwareOntoTheItemWithItsDriverNames()
+        {
+            var driverNames = new[] { Property("NumberOfDrivers", 1), Property("DriverProgName0", "nidcpower"), Property("DriverItemName0", "PXI1Slot2") };
+            var host = new TestHost(
+                new[]
+                {
+                    Item("ni://lab/nidcpower/SMU1", "NI PXIe-4139", "01C0FFEE", "SMU1"),
+                    Item("ni://lab/embedded/1", "SMU settings", more: driverNames.Append(Property("0x0D027000", "ni://lab/nidcpower/SMU1")).ToArray()),
+                },
+                new[] { Item("ni://localhost/resource/12", "NI PXIe-4139", "01C0FFEE", more: driverNames) });
+            host.Options.InteractionBehavior = ConflictResolutionInteractionMode.Force;
+            var viewModel = host.CreateViewModel();
+            await viewModel.PerformInitialValidationOrImportAsync();
+            Assert.False(Assert.Single(Assert.Single(viewModel.TopLevelItems).Children).CanSelectOption);
+
+            await viewModel.ApplyAsync();
+
+            Assert.True(viewModel.ImportSucceeded);
+            var embeddedReport = viewModel.Report.Substring(viewModel.Report.LastIndexOf("The import succeeded.", StringComparison.Ordinal));
+            Assert.Contains("Item: SMU settings", embeddedReport);
+            Assert.Contains("Match: NI PXIe-4139 (SMU1). Serial number: 01C0FFEE", embeddedReport);
+            Assert.NotEqual(0, viewModel.Report.IndexOf(embeddedReport, StringComparison.Ordinal));
+        }
+
         [Theory]
         [InlineData(null)]
         [InlineData("not XML")]

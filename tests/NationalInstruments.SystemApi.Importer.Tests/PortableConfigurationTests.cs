@@ -23,6 +23,7 @@ namespace NationalInstruments.SystemApi.Importer.Tests
             {
                 Item("ni://lab/nidmm/DMM1", "NI PXI-4071", more: Property("SimulatedVirtual", true)),
                 new XElement("AdditionalConfiguration", Convert.ToBase64String(Encoding.UTF8.GetBytes("NCE data"))),
+                new XElement("NonHardwareItem", new XAttribute("Type", Guid.Empty), new XAttribute("Name", "Station globals")),
             });
             host.Options.InteractionBehavior = ConflictResolutionInteractionMode.Force;
             var runner = new PortableConfigurationRunnerStandIn(details =>
@@ -30,11 +31,14 @@ namespace NationalInstruments.SystemApi.Importer.Tests
                 File.WriteAllText(details, "00000000Imported 3 items.");
                 return 0;
             });
-            var controller = new ImportController(host.FilePath, new HardwareConfigurationImporter(host.Host, host.HardwareManager), runner, host.Logger, host.PackageManager, null, null, null);
+            var controller = new ImportController(host.FilePath, new HardwareConfigurationImporter(host.Host, host.HardwareManager), runner, host.Logger, host.PackageManager, null, null, type => $"Type {type:N}");
             var viewModel = new ImportDialogViewModel(controller, host.Options, host.Logger, host.Host, true);
             await viewModel.PerformInitialValidationOrImportAsync();
             Assert.True(viewModel.ShowIncludeAdditionalConfigurationCheckBox);
             Assert.True(viewModel.ShouldImportNonHardwareItems);
+            Assert.True(viewModel.ShowNonHardwareItems);
+            var nonHardwareItem = Assert.Single(viewModel.NonHardwareItems);
+            Assert.Equal(("Station globals", "Type 00000000000000000000000000000000"), (nonHardwareItem.Name, nonHardwareItem.ItemTypeDisplayName));
 
             await viewModel.ApplyAsync();
 
