@@ -6,9 +6,11 @@
 // else those with the same model name. In Import mode it applies the result to its items.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml;
 using System.Xml.Linq;
 using NationalInstruments.Core;
 using NationalInstruments.Restricted.SystemApi.Hardware;
@@ -152,9 +154,9 @@ namespace NationalInstruments.SystemApi.Hardware
                 {
                     try
                     {
-                        return new HardwareManager(SimulatedSystem.Load().Elements("Item").Select(PropertyBag.FromXElement));
+                        return SimulatedSystem.Load() is { } system ? new HardwareManager(system.Elements("Item").Select(PropertyBag.FromXElement)) : null;
                     }
-                    catch (Exception)
+                    catch (FormatException)
                     {
                         return null;
                     }
@@ -308,13 +310,21 @@ namespace NationalInstruments.SystemApi.Hardware
         }
     }
 
-    /// <summary>The XML file named by NI_SIMULATED_SYSTEM that describes this machine (no variable: an empty system).</summary>
+    /// <summary>The XML file named by NI_SIMULATED_SYSTEM that describes this machine.</summary>
     internal static class SimulatedSystem
     {
+        /// <summary>Reads the file: no variable gives an empty system, a file that cannot be read null.</summary>
         public static XElement Load()
         {
             var path = Environment.GetEnvironmentVariable("NI_SIMULATED_SYSTEM");
-            return string.IsNullOrEmpty(path) ? new XElement("System") : XElement.Load(path);
+            try
+            {
+                return string.IsNullOrEmpty(path) ? new XElement("System") : XElement.Load(path);
+            }
+            catch (Exception e) when (e is IOException or XmlException or UnauthorizedAccessException)
+            {
+                return null;
+            }
         }
     }
 }

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using NationalInstruments.SystemApi.Hardware;
 
 namespace NationalInstruments.PackageManagement
@@ -65,7 +66,7 @@ namespace NationalInstruments.PackageManagement
 
         /// <summary>Creates the wrapper over the packages that the NI_SIMULATED_SYSTEM file lists as installed.</summary>
         public static PackageManagerWrapper FromSimulatedSystem() => new PackageManagerWrapper(
-            SimulatedSystem.Load().Elements("Package").Select(e => Package.CreateBuilder((string)e.Attribute("Name")).WithPackageVersion((string)e.Attribute("Version")).Build()));
+            (SimulatedSystem.Load() ?? new XElement("System")).Elements("Package").Select(e => Package.CreateBuilder((string)e.Attribute("Name")).WithPackageVersion((string)e.Attribute("Version")).Build()));
 
         public Task<IReadOnlyList<Package>> GetInstalledPackagesAsync()
         {

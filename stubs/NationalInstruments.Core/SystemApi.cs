@@ -91,8 +91,6 @@ namespace NationalInstruments.SystemApi
 
         public static explicit operator int(SysProperty property) => Convert.ToInt32(property.Value, CultureInfo.InvariantCulture);
 
-        public static explicit operator uint(SysProperty property) => Convert.ToUInt32(property.Value, CultureInfo.InvariantCulture);
-
         public static explicit operator bool(SysProperty property) => (bool)property.Value;
 
         public static bool operator ==(SysProperty left, SysProperty right) => Equals(left, right);

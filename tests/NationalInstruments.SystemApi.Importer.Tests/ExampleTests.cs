@@ -12,12 +12,12 @@ namespace NationalInstruments.SystemApi.Importer.Tests
     {
         private static readonly string SampleFolder = Path.Combine(AppContext.BaseDirectory, "example");
 
-        private static (int ExitCode, string Output) RunExample(params string[] args)
+        private static (int ExitCode, string Output) RunExample(string systemFile, params string[] args)
         {
             var console = Console.Out;
             var output = new StringWriter();
             Console.SetOut(output);
-            Environment.SetEnvironmentVariable("NI_SIMULATED_SYSTEM", Path.Combine(SampleFolder, "SampleSystem.xml"));
+            Environment.SetEnvironmentVariable("NI_SIMULATED_SYSTEM", Path.Combine(SampleFolder, systemFile));
             try
             {
                 var exitCode = (int)Assembly.Load("NationalInstruments.SystemApi.Importer.Example").EntryPoint.Invoke(null, new object[] { args });
@@ -33,7 +33,7 @@ namespace NationalInstruments.SystemApi.Importer.Tests
         [Fact]
         public void SampleFile_ImportsWithALineForEveryItem()
         {
-            var (exitCode, output) = RunExample(Path.Combine(SampleFolder, "SampleConfiguration.xml"));
+            var (exitCode, output) = RunExample("SampleSystem.xml", Path.Combine(SampleFolder, "SampleConfiguration.xml"));
 
             Assert.Equal(0, exitCode);
             Assert.Contains("SampleConfiguration.xml: Results", output);
@@ -45,12 +45,15 @@ namespace NationalInstruments.SystemApi.Importer.Tests
         }
 
         [Fact]
-        public void MisspeltFile_PrintsTheUnreadableFileErrorAndExitsNonZero()
+        public void MisspeltFiles_PrintTheUserVisibleErrorAndExitNonZero()
         {
-            var (exitCode, output) = RunExample(Path.Combine(SampleFolder, "SampleConfigration.xml"), "Force");
-
+            var (exitCode, output) = RunExample("SampleSystem.xml", Path.Combine(SampleFolder, "SampleConfigration.xml"), "Force");
             Assert.Equal(1, exitCode);
             Assert.Contains("Error: The import file could not be read: ", output);
+
+            (exitCode, output) = RunExample("SampleSystm.xml", Path.Combine(SampleFolder, "SampleConfiguration.xml"));
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Error: The hardware on this system could not be discovered.", output);
         }
     }
 }
