@@ -78,28 +78,34 @@ namespace NationalInstruments.SystemApi.Importer.Tests
         }
 
         [Fact]
-        public async Task EmbeddedContent_IsImportedAfterTheHardwareOntoTheItemWithItsDriverNames()
+        public async Task EmbeddedContent_IsImportedAfterTheHardwareOntoTheItemWithItsDriverNames_KeepingTheUsersChoices()
         {
             var driverNames = new[] { Property("NumberOfDrivers", 1), Property("DriverProgName0", "nidcpower"), Property("DriverItemName0", "PXI1Slot2") };
             var host = new TestHost(
                 new[]
                 {
                     Item("ni://lab/nidcpower/SMU1", "NI PXIe-4139", "01C0FFEE", "SMU1"),
+                    Item("ni://lab/niscope/Scope1", "NI PXIe-5171", "05C0FE", "Scope1"),
                     Item("ni://lab/embedded/1", "SMU settings", more: driverNames.Append(Property("0x0D027000", "ni://lab/nidcpower/SMU1")).ToArray()),
                 },
                 new[] { Item("ni://localhost/resource/12", "NI PXIe-4139", "01C0FFEE", more: driverNames) });
             host.Options.InteractionBehavior = ConflictResolutionInteractionMode.Force;
             var viewModel = host.CreateViewModel();
             await viewModel.PerformInitialValidationOrImportAsync();
-            Assert.False(Assert.Single(Assert.Single(viewModel.TopLevelItems).Children).CanSelectOption);
+            Assert.False(ItemFor(viewModel, "ni://lab/embedded/1").CanSelectOption);
 
+            // In the dialog the scope comes after the embedded item, in the file before it.
+            var scope = ItemFor(viewModel, "ni://lab/niscope/Scope1");
+            scope.SelectedOption = ImportItemViewModel.DoNotImportOption;
+            await WaitUntilAsync(() => scope.Validity == ImportItemValidity.ValidOmitted && !viewModel.ValidationInProgress);
             await viewModel.ApplyAsync();
 
             Assert.True(viewModel.ImportSucceeded);
             var embeddedReport = viewModel.Report.Substring(viewModel.Report.LastIndexOf("The import succeeded.", StringComparison.Ordinal));
             Assert.Contains("Item: SMU settings", embeddedReport);
             Assert.Contains("Match: NI PXIe-4139 (SMU1). Serial number: 01C0FFEE", embeddedReport);
-            Assert.NotEqual(0, viewModel.Report.IndexOf(embeddedReport, StringComparison.Ordinal));
+            var hardwareReport = viewModel.Report.Substring(0, viewModel.Report.IndexOf(embeddedReport, StringComparison.Ordinal));
+            Assert.Contains("Nothing was done for the device." + Environment.NewLine + "        Item: NI PXIe-5171 (Scope1)", hardwareReport);
         }
 
         [Theory]

@@ -313,10 +313,7 @@ namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
             {
                 if (SystemApiHelpers.IsEmbeddedContent(_importFileItems.PropertyBags[i]) == selectEmbeddedItems)
                 {
-                    if (i < importOptions.Count)
-                    {
-                        selectedImportOptions.Add(importOptions[i]);
-                    }
+                    selectedImportOptions.AddRange(importOptions.Where(o => o.SourceItemUri == SystemApiHelpers.GetItemUri(_importFileItems.PropertyBags[i])));
 
                     selectedPropertyBags.Add(_importFileItems.PropertyBags[i]);
                 }
