@@ -130,6 +130,8 @@ namespace NationalInstruments.SystemApi.Importer.Tests
             await viewModel.PerformInitialValidationOrImportAsync();
 
             Assert.False(viewModel.ImportSucceeded);
+            Assert.Equal(ImportDialogState.Results, viewModel.DialogState);
+            Assert.True(viewModel.ShowCloseButton);
             Assert.StartsWith("Error: The import file could not be read: ", viewModel.Report);
         }
 

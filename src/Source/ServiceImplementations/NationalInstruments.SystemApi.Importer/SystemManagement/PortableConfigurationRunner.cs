@@ -19,8 +19,8 @@ namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
         {
             get
             {
-                var registry32Hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                var registryKey = registry32Hive.OpenSubKey(NipcRegistryPath);
+                using var registry32Hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                using var registryKey = registry32Hive.OpenSubKey(NipcRegistryPath);
                 if (registryKey is null)
                 {
                     return string.Empty;

@@ -392,7 +392,7 @@ namespace NationalInstruments.ImportHardwareConfiguration.ViewModel
         /// <summary>
         /// Gets a value determining whether the 'Retry' button should be shown in the conflict resolution dialog.
         /// </summary>
-        public bool ShowRetryButton => DialogState == ImportDialogState.Results && (ImportSucceeded != true);
+        public bool ShowRetryButton => DialogState == ImportDialogState.Results && (ImportSucceeded != true) && TopLevelItems != null;
 
         /// <summary>
         /// Gets a value determining whether the 'Apply' button should be shown in the conflict resolution dialog.
@@ -486,6 +486,7 @@ namespace NationalInstruments.ImportHardwareConfiguration.ViewModel
             {
                 ImportSucceeded = false;
                 Logger.ReportCritical(e.Message);
+                ShowResults();
             }
         }
 
