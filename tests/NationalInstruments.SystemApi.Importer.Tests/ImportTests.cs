@@ -132,6 +132,7 @@ namespace NationalInstruments.SystemApi.Importer.Tests
             Assert.False(viewModel.ImportSucceeded);
             Assert.Equal(ImportDialogState.Results, viewModel.DialogState);
             Assert.True(viewModel.ShowCloseButton);
+            Assert.False(viewModel.ShowRetryButton);
             Assert.StartsWith("Error: The import file could not be read: ", viewModel.Report);
         }
 
