@@ -1,6 +1,7 @@
 using NationalInstruments.Core;
 using NationalInstruments.SystemApi;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
@@ -21,7 +22,7 @@ namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
         /// <summary>
         /// The possible matches in the system that the source item could be mapped to.
         /// </summary>
-        public System.Collections.Generic.IReadOnlyList<ItemModel> PossibleMatches { get; private set; } = Array.Empty<ItemModel>();
+        public IReadOnlyList<ItemModel> PossibleMatches { get; private set; } = Array.Empty<ItemModel>();
 
         /// <summary>
         /// The best match for the item.
@@ -52,12 +53,12 @@ namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
         /// <summary>
         /// Raised when the possible matches for this item have changed.
         /// </summary>
-        public event System.EventHandler<System.EventArgs>? PossibleMatchesChanged;
+        public event EventHandler<EventArgs>? PossibleMatchesChanged;
 
         /// <summary>
         /// Raised when the best match for this item has changed.
         /// </summary>
-        public event System.EventHandler<System.EventArgs>? BestMatchChanged;
+        public event EventHandler<EventArgs>? BestMatchChanged;
 
         /// <summary>
         /// This method updates the internal state of the ImportItemModel with regard to what possible items and its best match currently are.
@@ -77,7 +78,7 @@ namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
         /// Indicates whether or not the possible matches should be updated.
         /// When working in single mode, this is set to false as not to overwrite the state set by the bulk import session after an individual item from that operation was reimported.
         /// </param>
-        internal void UpdateMatches(ItemModel? bestMatch, System.Collections.Generic.IEnumerable<ItemModel> possibleMatches, bool updatePossibleMatches)
+        internal void UpdateMatches(ItemModel? bestMatch, IEnumerable<ItemModel> possibleMatches, bool updatePossibleMatches)
         {
             if (IsEmbeddedContent)
             {
@@ -101,12 +102,12 @@ namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
 
             if (possibleMatchesChanged)
             {
-                this.PossibleMatchesChanged?.Invoke(this, System.EventArgs.Empty);
+                this.PossibleMatchesChanged?.Invoke(this, EventArgs.Empty);
             }
 
             if (bestMatchChanged)
             {
-                this.BestMatchChanged?.Invoke(this, System.EventArgs.Empty);
+                this.BestMatchChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 

@@ -17,7 +17,7 @@ namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
         {
             if (_importItems is not null)
             {
-                throw new System.InvalidOperationException("InitializeItems can only be called once.");
+                throw new InvalidOperationException("InitializeItems can only be called once.");
             }
 
             _importItems = importItems.ToList();

@@ -15,7 +15,7 @@ namespace NationalInstruments.ImportHardwareConfiguration.ViewModel
         /// </summary>
         public object TemplateSelectorItem
         {
-            get => (object)GetValue(TemplateSelectorItemProperty);
+            get => GetValue(TemplateSelectorItemProperty);
             set => SetValue(TemplateSelectorItemProperty, value);
         }
 
