@@ -117,13 +117,11 @@ namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
                     itemResults: Enumerable.Empty<ItemImportResult>());
             }
 
-            var validationResult = _hardwareManager.ImportConfiguration(
+            return _hardwareManager.ImportConfiguration(
                 bagsToImport,
                 SystemImportMode.Validation,
                 importOptions,
                 true);
-
-            return validationResult;
         }
 
         /// <inheritdoc cref="IHardwareConfigurationImporter.PerformImportAsync"/>

@@ -461,8 +461,7 @@ namespace NationalInstruments.ImportHardwareConfiguration.ViewModel
                 }
                 else
                 {
-                    var importSucceeded = await ImportAsync(Options.RetryOnFailure);
-                    ImportSucceeded = importSucceeded;
+                    ImportSucceeded = await ImportAsync(Options.RetryOnFailure);
 
                     if (LastImportRequiresConflictResolution)
                     {
@@ -554,21 +553,17 @@ namespace NationalInstruments.ImportHardwareConfiguration.ViewModel
                 ? Array.Empty<ItemImportOption>()
                 : GenerateImportOptions();
 
-            bool importSucceeded;
-
             if (retryOnFail)
             {
-                importSucceeded = await _importController.ImportAsync(Options.ImportBehavior, 
-                                                                      3,
-                                                                      10000,
-                                                                      ShouldImportNonHardwareItems);
+                return await _importController.ImportAsync(Options.ImportBehavior, 
+                                                           3,
+                                                           10000,
+                                                           ShouldImportNonHardwareItems);
             }
             else
             {
-                importSucceeded = await _importController.ImportAsync(options.ToList(), ShouldImportNonHardwareItems);
+                return await _importController.ImportAsync(options.ToList(), ShouldImportNonHardwareItems);
             }
-
-            return importSucceeded;
         }
 
         private void ExecuteRetry(object obj)
@@ -598,16 +593,13 @@ namespace NationalInstruments.ImportHardwareConfiguration.ViewModel
             {
                 await InvokeWithErrorHandlingAsync(async () =>
                 {
-                    var importSucceeded = await ImportAsync();
-
-                    ImportSucceeded = importSucceeded;
+                    ImportSucceeded = await ImportAsync();
 
                     // If the import succeeded and we have an embedded item, we need to grab the hardware state and apply
                     // the nested configurations.
                     if (ImportSucceeded == true && _importController.HasEmbeddedItems)
                     {
-                        importSucceeded = await ImportEmbeddedItemsAsync();
-                        ImportSucceeded = importSucceeded;
+                        ImportSucceeded = await ImportEmbeddedItemsAsync();
                     }
 
                     await Options.RefreshHardwareAction();
