@@ -328,7 +328,7 @@ namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
 
             var validationResult = await _importer.ValidateImportAsync(propertyBags, importOptions);
 
-            if (validationResult.ReturnCode == 0)
+            if (validationResult.ReturnCode == ReturnCodeSuccess)
             {
                 var importBagsByUri = propertyBags.ToDictionary(SystemApiHelpers.GetItemUri);
                 var itemImportOptions = importOptions.Any() ? importOptions : validationResult.ItemResults.Select(r => GetImportOptionFromValidationResult(r, importBagsByUri));
@@ -359,7 +359,7 @@ namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
 
         private static ItemImportResult ConvertSuccessToNoOperation(ItemImportResult itemResult)
         {
-            if (itemResult.ReturnCode != 0)
+            if (itemResult.ReturnCode != ReturnCodeSuccess)
             {
                 return itemResult;
             }
@@ -371,7 +371,7 @@ namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
         {
             if (string.IsNullOrEmpty(_importFileContents.NceFilePath))
             {
-                return 0; // Positive return codes are OK, so just skip.
+                return ReturnCodeSuccess; // Positive return codes are OK, so just skip.
             }
 
             var importer = new PortableConfigurationImporter(_portableConfigurationRunner);
@@ -385,7 +385,7 @@ namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
 
         private void LogImportResults(ImportConfigurationResult result)
         {
-            if (result.ReturnCode == 0)
+            if (result.ReturnCode == ReturnCodeSuccess)
             {
                 _logger.WriteLine(LocalizedStrings.ReportSummary_ImportSucceeded);
             }
