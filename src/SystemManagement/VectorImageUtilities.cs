@@ -31,7 +31,7 @@ namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
 
         private static ImageSource? SelectDefaultImage(IReadOnlyPropertyBag bag)
         {
-            var serviceTypeProvided = bag.GetProvidesBusType();
+            var providesBusType = bag.GetProvidesBusType();
             var connectsToBusType = bag.GetConnectsToBusType();
             bool isChassis = (bool)bag.GetPropertyOrDefault(AttributeTag.ItemIsChassis, false);
 
@@ -57,7 +57,7 @@ namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
                     return VectorImageCache.Fpga;
                 }
             }
-            else if (serviceTypeProvided == AttrBusType.CompactDAQ)
+            else if (providesBusType == AttrBusType.CompactDAQ)
             {
                 if (bag.GetModelName().Contains("FD"))
                 {
@@ -68,15 +68,15 @@ namespace NationalInstruments.ImportHardwareConfiguration.SystemManagement
                     return VectorImageCache.CDaqChassis;
                 }
             }
-            else if (isChassis && AttrBusType.PCI == serviceTypeProvided)
+            else if (isChassis && AttrBusType.PCI == providesBusType)
             {
                 return VectorImageCache.PxiChassis;
             }
-            else if (serviceTypeProvided == AttrBusType.XNET)
+            else if (providesBusType == AttrBusType.XNET)
             {
                 return VectorImageCache.Xnet;
             }
-            else if (serviceTypeProvided == AttrBusType.GPIB)
+            else if (providesBusType == AttrBusType.GPIB)
             {
                 return VectorImageCache.Gpib;
             }
